@@ -77,7 +77,7 @@ namespace PhotoSyncService
             this.updateFirewallIfNecessary();
 
             // check if at least one receive folder is defined
-            if (PhotoSyncServiceSettings.PhotoSyncProperties.Instance.getReceiveFolderCount() == 0)
+            if (PhotoSyncProperties.Instance.getReceiveFolderCount() == 0)
             {
                 // With no receive folder, OnStart neither announces nor starts the worker, and the
                 // service keeps running idle.
@@ -102,6 +102,7 @@ namespace PhotoSyncService
 
             /// stop PhotoSync service
             this.stopPhotoSyncService();
+            this.stopWorker();
         }
 
         /// <summary>
@@ -126,16 +127,16 @@ namespace PhotoSyncService
                     // close bonjour advertisment
                     this.stopPhotoSyncService();
 
-                    photoSyncLog.WriteEntry(PhotoSyncServiceSettings.PhotoSyncProperties.Instance.machineName());
-                    photoSyncLog.WriteEntry("Create new NetService instance for " + PhotoSyncServiceSettings.PhotoSyncProperties.Instance.machineName() + " and port " + PhotoSyncServiceSettings.PhotoSyncProperties.Instance.port());
+                    photoSyncLog.WriteEntry(PhotoSyncProperties.Instance.machineName());
+                    photoSyncLog.WriteEntry("Create new NetService instance for " + PhotoSyncProperties.Instance.machineName() + " and port " + PhotoSyncProperties.Instance.port());
 
                     bonjourServiceMono = new Mono.Zeroconf.Providers.Bonjour.RegisterService();
-                    bonjourServiceMono.Name = PhotoSyncServiceSettings.PhotoSyncProperties.Instance.machineName();
+                    bonjourServiceMono.Name = PhotoSyncProperties.Instance.machineName();
                     // Clients browse for this service type in the "local." domain, so these values
                     // must match what they look for.
                     bonjourServiceMono.RegType = "_photosync._tcp";
                     bonjourServiceMono.ReplyDomain = "local.";
-                    bonjourServiceMono.UPort = PhotoSyncServiceSettings.PhotoSyncProperties.Instance.port();
+                    bonjourServiceMono.UPort = PhotoSyncProperties.Instance.port();
 
                     Mono.Zeroconf.Providers.Bonjour.TxtRecord txtRecord = new Mono.Zeroconf.Providers.Bonjour.TxtRecord();
                     string deviceUUID = null;
@@ -251,10 +252,10 @@ namespace PhotoSyncService
             photoSyncLog.WriteEntry("call getSavePath");
 
             // return the path of the active receive folder, or null if none is set
-            if (PhotoSyncServiceSettings.PhotoSyncProperties.Instance.receiveFolders() != null
-                && PhotoSyncServiceSettings.PhotoSyncProperties.Instance.receiveFolders().getActiveFolder() != null)
+            if (PhotoSyncProperties.Instance.receiveFolders() != null
+                && PhotoSyncProperties.Instance.receiveFolders().getActiveFolder() != null)
             {
-                return PhotoSyncServiceSettings.PhotoSyncProperties.Instance.receiveFolders().getActiveFolder().path;
+                return PhotoSyncProperties.Instance.receiveFolders().getActiveFolder().path;
             }
             else
             {
@@ -362,7 +363,7 @@ namespace PhotoSyncService
                             // If this lookup or the rule scan throws, the catch leaves openPort
                             // null and keeps firewallPermissionsConfigured as found so far, so the
                             // decision below still runs.
-                            openPort = fwMgr.LocalPolicy.CurrentProfile.GloballyOpenPorts.Item(PhotoSyncServiceSettings.PhotoSyncProperties.Instance.port(), NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
+                            openPort = fwMgr.LocalPolicy.CurrentProfile.GloballyOpenPorts.Item(PhotoSyncProperties.Instance.port(), NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);
                         }
 
                         // check AuthorizedApplications
@@ -395,9 +396,9 @@ namespace PhotoSyncService
                         if (openPort == null || openPort.Name != Strings.ServiceName)
                         {
                             // add no firewall rule for service
-                            photoSyncLog.WriteEntry("Add firewall permissions for " + Strings.ServiceName + " and port " + PhotoSyncServiceSettings.PhotoSyncProperties.Instance.port().ToString());
+                            photoSyncLog.WriteEntry("Add firewall permissions for " + Strings.ServiceName + " and port " + PhotoSyncProperties.Instance.port().ToString());
 
-                            PhotoSyncServiceSettings.PermissionChecker permissions = new PhotoSyncServiceSettings.PermissionChecker(Strings.ServiceName, PhotoSyncServiceSettings.PhotoSyncProperties.Instance.port());
+                            PhotoSyncServiceSettings.PermissionChecker permissions = new PhotoSyncServiceSettings.PermissionChecker(Strings.ServiceName, PhotoSyncProperties.Instance.port());
                         }
                     }
                 }

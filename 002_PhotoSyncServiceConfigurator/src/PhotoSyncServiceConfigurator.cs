@@ -329,6 +329,8 @@ namespace PhotoSyncServiceConfigurator
 			this.port.Size = new System.Drawing.Size(75, 20);
 			this.port.TabIndex = 4;
 			this.port.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+			this.port.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.port_KeyPress);
+			this.port.Validating += new System.ComponentModel.CancelEventHandler(this.port_Validating);
 			// 
 			// label3
 			// 
@@ -354,6 +356,7 @@ namespace PhotoSyncServiceConfigurator
 			this.machinename.Name = "machinename";
 			this.machinename.Size = new System.Drawing.Size(162, 20);
 			this.machinename.TabIndex = 2;
+			this.machinename.Validating += new System.ComponentModel.CancelEventHandler(this.machinename_Validating);
 			// 
 			// chbUseRecordingDate
 			// 
