@@ -75,7 +75,7 @@ namespace PhotoSyncServiceConfigurator
 			this.buttonEditTitle = new System.Windows.Forms.Button();
 			this.buttonChangeFolder = new System.Windows.Forms.Button();
 			this.buttonSelectFolder = new System.Windows.Forms.Button();
-			this.photoSyncServiceController = new System.ServiceProcess.ServiceController();
+			this.photoSyncServiceController = new System.ServiceProcess.ServiceController("PhotoSync Service");
 			this.buttonStartService = new System.Windows.Forms.Button();
 			this.buttonStopService = new System.Windows.Forms.Button();
 			this.errorProvider = new System.Windows.Forms.ErrorProvider(this.components);
@@ -219,7 +219,6 @@ namespace PhotoSyncServiceConfigurator
 			// 
 			// photoSyncServiceController
 			// 
-			this.photoSyncServiceController.ServiceName = "PhotoSync Service";
 			// 
 			// buttonStartService
 			// 
@@ -507,6 +506,7 @@ namespace PhotoSyncServiceConfigurator
 			receivefolders.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
 			receivefolders.MultiSelect = false;
 			DataGridViewCellStyle colstyle = new DataGridViewCellStyle();
+			colstyle.Font = receivefolders.Font;
 			colstyle.SelectionBackColor = Color.White;
 			colstyle.SelectionForeColor = Color.Black;
 			receivefolders.DefaultCellStyle = colstyle;
@@ -680,7 +680,8 @@ namespace PhotoSyncServiceConfigurator
 
         private void Elevate()
         {
-            if (!Util.IsUserAnAdmin())
+            // runas elevates on Windows only; elsewhere it would start this program again as the same user, over and over
+            if (!Util.IsUserAnAdmin() && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 try
                 {
@@ -834,6 +835,7 @@ namespace PhotoSyncServiceConfigurator
                 {
                     errorProvider.SetError(port, Strings.portEmptyError);
                     e.Cancel = true;
+                    return;
                 }
                 if (Convert.ToInt32(port.Text) > 65535)
                 {

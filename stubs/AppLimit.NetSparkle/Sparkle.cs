@@ -111,7 +111,7 @@ namespace AppLimit.NetSparkle
                 form.Text = "Update available";
                 form.Icon = ApplicationWindowIcon;
                 form.ClientSize = new Size(384, 115);
-                form.FormBorderStyle = FormBorderStyle.FixedDialog;
+                form.FormBorderStyle = FormBorderStyle.FixedSingle;
                 form.MaximizeBox = false;
                 form.MinimizeBox = false;
                 form.Controls.Add(label);
