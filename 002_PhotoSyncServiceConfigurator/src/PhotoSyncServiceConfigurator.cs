@@ -507,6 +507,7 @@ namespace PhotoSyncServiceConfigurator
 			receivefolders.MultiSelect = false;
 			DataGridViewCellStyle colstyle = new DataGridViewCellStyle();
 			colstyle.Font = receivefolders.Font;
+			colstyle.ForeColor = receivefolders.ForeColor;
 			colstyle.SelectionBackColor = Color.White;
 			colstyle.SelectionForeColor = Color.Black;
 			receivefolders.DefaultCellStyle = colstyle;

@@ -146,6 +146,8 @@ namespace PhotoSync.Tests
             Assert.Equal(2, grid.RowCount);
             Assert.Equal("Default", grid.Columns[0].HeaderText);
             Assert.Equal("Subfolder", grid.Columns[3].HeaderText);
+            Assert.False(grid.Rows[1].Selected);
+            Assert.False(grid.Rows[1].Cells[1].InheritedStyle.ForeColor.IsEmpty);
 
             // Default marks the selected row active, a click in the first column the clicked one
             grid.CurrentCell = grid.Rows[1].Cells[1];
