@@ -87,8 +87,8 @@ namespace PhotoSyncService
         /// <summary>
         /// Copies the backup key made by the installer back over the live key, then deletes the
         /// backup so later calls find nothing to restore. Values in the live key that are missing
-        /// from the backup stay in place. Both steps swallow every exception, so a failure leaves
-        /// the settings as they are.
+        /// from the backup stay in place. Both steps swallow every exception; a failed copy keeps
+        /// the backup for the next start.
         /// </summary>
         protected void restoreRegistry()
         {
@@ -97,23 +97,27 @@ namespace PhotoSyncService
             {
                 if(regHelper.CheckRegistry(@"Software\zalvomex GmbH_backup"))
                 {
-                    RegistryHelper.CopyKey(Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true), "zalvomex GmbH_backup", "zalvomex GmbH");
+                    using (RegistryKey software = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true))
+                    {
+                        RegistryHelper.CopyKey(software, "zalvomex GmbH_backup", "zalvomex GmbH");
+                    }
                 }
             }
             catch (Exception)
             {
-                
+                return;
             }
 
             try
             {
-                RegistryKey objSoftware = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true);
-
-                if(objSoftware != null)
+                using (RegistryKey objSoftware = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true))
                 {
-                    // Throws if the backup key is missing. The empty catch absorbs that, which
-                    // makes the common case of no backup a silent no-op.
-                    objSoftware.DeleteSubKeyTree("zalvomex GmbH_backup");
+                    if(objSoftware != null)
+                    {
+                        // Throws if the backup key is missing. The empty catch absorbs that, which
+                        // makes the common case of no backup a silent no-op.
+                        objSoftware.DeleteSubKeyTree("zalvomex GmbH_backup");
+                    }
                 }
             }
             catch (Exception)
@@ -263,9 +267,14 @@ namespace PhotoSyncService
                     folder.title = this.getStringValue(PhotoSyncProperties.PROP_RECEIVEFOLDER_TITLE+i.ToString(), "Folder "+(i+1));
                     folder.path = this.getStringValue(PhotoSyncProperties.PROP_RECEIVEFOLDER_PATH+i.ToString(), "C:\\");
                     folder.subfolder = this.getStringValue(PhotoSyncProperties.PROP_RECEIVEFOLDER_SUBFOLDER+i.ToString(), "");
-                    // A missing uuid gets a new random GUID on every read and is never stored
-                    // here, so it changes between reads until setReceiveFolders saves it.
-                    folder.uuid = this.getStringValue(PhotoSyncProperties.PROP_RECEIVEFOLDER_UUID+i.ToString(), System.Guid.NewGuid().ToString());
+                    // A missing uuid gets a new random GUID, stored at once so that later reads
+                    // give the same one.
+                    folder.uuid = this.getStringValue(PhotoSyncProperties.PROP_RECEIVEFOLDER_UUID+i.ToString(), null);
+                    if(folder.uuid == null)
+                    {
+                        folder.uuid = System.Guid.NewGuid().ToString();
+                        this.setStringValue(PhotoSyncProperties.PROP_RECEIVEFOLDER_UUID+i.ToString(), folder.uuid);
+                    }
                     folders.Add(folder);
                 }
             }
@@ -286,12 +295,13 @@ namespace PhotoSyncService
 
         public string getStringValue(string key, string defaultValue)
         {
-            // Opened read-only and never closed. Returns the default when the key or the value is
-            // missing.
+            // Opened read-only and closed after the read. Returns the default when the key or the
+            // value is missing.
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(this.photoSyncPath);
             if(regKey != null)
             {
                 object objValue = regKey.GetValue(key, defaultValue);
+                regKey.Close();
                 if(objValue != null)
                 {
                     return System.Convert.ToString(objValue);
@@ -301,8 +311,8 @@ namespace PhotoSyncService
         }
 
         /// <summary>
-        /// When Convert.ToBoolean fails, for example on the string "yes", the result is false, not
-        /// the default.
+        /// When Convert.ToBoolean fails, for example on the string "yes", the result is the
+        /// default.
         /// </summary>
         public bool getBooleanValue(string key, bool defaultValue)
         {
@@ -312,6 +322,7 @@ namespace PhotoSyncService
                 if(regKey != null)
                 {
                     object objValue = regKey.GetValue(key, defaultValue);
+                    regKey.Close();
                     if(objValue != null)
                     {
                         return System.Convert.ToBoolean(objValue);
@@ -321,7 +332,7 @@ namespace PhotoSyncService
             }
             catch(Exception)
             {
-                return false;
+                return defaultValue;
             }
         }
 
@@ -336,6 +347,7 @@ namespace PhotoSyncService
             if(regKey != null)
             {
                 object objValue = regKey.GetValue(key, defaultValue);
+                regKey.Close();
                 if(objValue != null)
                 {
                     return System.Convert.ToInt32(objValue);

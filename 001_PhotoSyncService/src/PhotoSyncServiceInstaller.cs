@@ -10,9 +10,10 @@ using Microsoft.Win32;
 namespace PhotoSyncService
 {
 	/// <summary>
-	/// Found by InstallUtil and by MSI custom actions through reflection.
+	/// Not run by InstallUtil: ProjectInstaller installs the same service, and running both would
+	/// have one fail or remove the service that the other installed.
 	/// </summary>
-	[RunInstaller(true)]
+	[RunInstaller(false)]
     public class PhotoSyncServiceInstaller : Installer
     {
         /// <summary>
@@ -99,7 +100,10 @@ namespace PhotoSyncService
                 RegistryHelper regHelper = new RegistryHelper();
                 if(regHelper.CheckRegistry(@"Software\zalvomex GmbH"))
                 {
-                    RegistryHelper.CopyKey(Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true), "zalvomex GmbH", "zalvomex GmbH_backup");
+                    using (RegistryKey software = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true))
+                    {
+                        RegistryHelper.CopyKey(software, "zalvomex GmbH", "zalvomex GmbH_backup");
+                    }
                 }
             }
             catch (Exception)
@@ -129,8 +133,9 @@ namespace PhotoSyncService
             
             ServiceController serviceController = new ServiceController(PhotoSyncService.ServiceName);
 
-            // A new ServiceController is never null. The Status call throws if the service does
-            // not exist, and the empty catch turns that into a no-op.
+            // A new ServiceController is never null. The Status call throws
+            // InvalidOperationException if the service does not exist, and the catch turns that
+            // into a no-op; any other failure is thrown on.
             if (serviceController != null)
             {
                 try
@@ -140,8 +145,8 @@ namespace PhotoSyncService
                     {
                         //Stop the service before uninstalling
                         serviceController.Stop();
-                        // If the service does not stop within 15 seconds, the wait throws and the
-                        // uninstall is skipped.
+                        // If the service does not stop within 15 seconds, the wait throws and so
+                        // does the uninstall.
                         serviceController.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 0, 15));
                         serviceController.Close();
                     }
@@ -164,9 +169,13 @@ namespace PhotoSyncService
                     // was saved.
                     PhotoSyncService.Uninstall(null);
                 }
-                catch (Exception)
+                catch (InvalidOperationException)
                 {
 
+                }
+                finally
+                {
+                    serviceController.Close();
                 }
             }
         }

@@ -51,7 +51,10 @@ namespace PhotoSyncService
                 if (registryHelper.CheckRegistry(@"Software\zalvomex GmbH"))
                 {
                     // copy the vendor registry settings to the backup key
-                    RegistryHelper.CopyKey(Registry.LocalMachine.OpenSubKey("Software", true), "zalvomex GmbH", "zalvomex GmbH_backup");
+                    using (RegistryKey software = Registry.LocalMachine.OpenSubKey("Software", true))
+                    {
+                        RegistryHelper.CopyKey(software, "zalvomex GmbH", "zalvomex GmbH_backup");
+                    }
                 }
             }
             catch (Exception)

@@ -17,12 +17,13 @@ namespace PhotoSyncService
         {
             try
             {
-                // A key opened only to test that it exists is not closed.
+                // A key opened only to test that it exists is closed again.
                 RegistryKey regkey = Registry.LocalMachine.OpenSubKey(path);
                 if(regkey == null)
                 {
                     return false;
                 }
+                regkey.Close();
                 return true;
             }
             catch
@@ -95,11 +96,12 @@ namespace PhotoSyncService
             {
                 // CreateSubKey opens the key if it exists and creates it if not. The key is then
                 // opened again with write access.
-                Registry.LocalMachine.CreateSubKey(path); 
+                Registry.LocalMachine.CreateSubKey(path).Close(); 
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(path, true); 
                 // The value kind comes from the runtime type: a string is stored as REG_SZ, and an
                 // int or a bool is stored through its string form.
                 rk.SetValue(key, value);
+                rk.Close();
                 return true;
             }
             catch (Exception)
@@ -115,7 +117,7 @@ namespace PhotoSyncService
         {
             try
             {
-                Registry.LocalMachine.CreateSubKey(path);
+                Registry.LocalMachine.CreateSubKey(path).Close();
                 return true;
             }
             catch (Exception)
@@ -240,7 +242,7 @@ namespace PhotoSyncService
             // Copy all values.
             foreach (var valueName in sourceKey.GetValueNames())
             {
-                var objValue = sourceKey.GetValue(valueName);
+                var objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 // Copying the kind with the value keeps DWord, MultiString and other types exact
                 // instead of converting them to strings.
                 var valKind = sourceKey.GetValueKind(valueName);

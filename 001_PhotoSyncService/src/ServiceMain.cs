@@ -116,16 +116,17 @@ namespace PhotoSyncService
             // its Response, so a second call does not stack registrations.
             if (photoSyncServiceIsRunning == false && isPublishingService == false )
             {
-                // Set before anything can throw. It is cleared by the Response handler or by the
-                // catch below.
+                // close bonjour advertisment, such as one left by a name conflict, while the flag
+                // below still lets stopPhotoSyncService release it
+                this.stopPhotoSyncService();
+
+                // Set before anything else can throw. It is cleared by the Response handler or by
+                // the catch below.
                 isPublishingService = true;
 
                 try
                 {
                     photoSyncLog.WriteEntry("Annonuncing PhotoSync Bonjour service");
-
-                    // close bonjour advertisment
-                    this.stopPhotoSyncService();
 
                     photoSyncLog.WriteEntry(PhotoSyncProperties.Instance.machineName());
                     photoSyncLog.WriteEntry("Create new NetService instance for " + PhotoSyncProperties.Instance.machineName() + " and port " + PhotoSyncProperties.Instance.port());
@@ -143,15 +144,17 @@ namespace PhotoSyncService
 
                     // MachineGuid keeps the "device" value the same across restarts. The random
                     // fallback differs on every announcement.
-                    if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography") != null)
+                    RegistryKey cryptography = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+                    if (cryptography != null)
                     {
                         // Read uuids HashTable which contains "MachineGuid" etc.
                         System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
 
-                        if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography").GetValue("MachineGuid") != null)
+                        if (cryptography.GetValue("MachineGuid") != null)
                         {
-                            deviceUUID = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography").GetValue("MachineGuid").ToString();
+                            deviceUUID = cryptography.GetValue("MachineGuid").ToString();
                         }
+                        cryptography.Close();
                     }
 
                     // if no device id generate pseudo UUID

@@ -16,6 +16,7 @@ namespace PhotoSyncService
 	public class Worker
 	{
 		private IScheduler scheduler;
+        private IDisposable listenHandle;
         private PhotoSyncRequestDelegate requestDelegate;
 		private volatile bool _shouldStop;
         private EventLog photoSyncLog;
@@ -38,7 +39,7 @@ namespace PhotoSyncService
                 scheduler.Post(() =>
                 {
                     var svr = KayakServer.Factory.CreateHttp(requestDelegate, scheduler);
-                    svr.Listen(new IPEndPoint(IPAddress.Any, PhotoSyncProperties.Instance.port()));
+                    this.listenHandle = svr.Listen(new IPEndPoint(IPAddress.Any, PhotoSyncProperties.Instance.port()));
                 });
             }
             catch (Exception ex)
@@ -61,8 +62,8 @@ namespace PhotoSyncService
         }
 
 		/// <summary>
-		/// Start blocks while the scheduler loop runs, so the polling loop below only runs after
-		/// the scheduler stops.
+		/// Start blocks while the scheduler loop runs, so closing the server's listen handle and
+		/// the polling loop below only run after the scheduler stops.
 		/// </summary>
 		public void DoWork()
 		{                          
@@ -70,6 +71,10 @@ namespace PhotoSyncService
 
             //start scheduler loop
             this.scheduler.Start();
+            if (this.listenHandle != null)
+            {
+                this.listenHandle.Dispose();
+            }
             
             while (!this._shouldStop)
             {

@@ -415,7 +415,7 @@ namespace PhotoSyncServiceConfigurator
             {
                 try
                 {
-                    sparkle = new Sparkle("http://updates.example/tl_files/photosync/publish/win/photosyncservice-updates.xml");
+                    sparkle = new Sparkle("https://updates.example/tl_files/photosync/publish/win/photosyncservice-updates.xml");
                     sparkle.ShowDiagnosticWindow = false;
                     sparkle.ApplicationWindowIcon = Properties.Resources.photosync;
                     sparkle.ApplicationIcon = Properties.Resources.photosync.ToBitmap();
@@ -460,6 +460,7 @@ namespace PhotoSyncServiceConfigurator
             }
             catch (Exception ee)
             {
+                MessageBox.Show(Strings.couldNotCheckVersion, Strings.Error);
             }
         }
 
@@ -494,7 +495,12 @@ namespace PhotoSyncServiceConfigurator
 
         private void saveSettings() {
             PhotoSyncProperties.Instance.setStringValue(PhotoSyncProperties.PROP_MACHINE_NAME, machinename.Text);
-            PhotoSyncProperties.Instance.setInt32Value(PhotoSyncProperties.PROP_PORT, Convert.ToInt32(port.Text));
+            // an empty or non-numeric port keeps the saved one
+            int portNumber;
+            if (Int32.TryParse(port.Text, out portNumber))
+            {
+                PhotoSyncProperties.Instance.setInt32Value(PhotoSyncProperties.PROP_PORT, portNumber);
+            }
             PhotoSyncProperties.Instance.setReceiveFolders((ReceiveFoldersDataSource)receiveFoldersDataSourceBindingSource.DataSource);
             PhotoSyncProperties.Instance.setBooleanValue(PhotoSyncProperties.PROP_IGNORE_PERMISSION_SETTINGS, ignorePermissionSettings.Checked);
             PhotoSyncProperties.Instance.setBooleanValue(PhotoSyncProperties.PROP_USE_RECORDING_DATE_AS_MODIFICATION_DATE, chbUseRecordingDate.Checked);

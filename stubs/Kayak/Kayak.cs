@@ -2,7 +2,6 @@
 // to System.Net.HttpListener and has only the members that the service calls.
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Net;
 using System.Threading;
 using Kayak.Http;
@@ -37,7 +36,6 @@ namespace Kayak
 
         private readonly ISchedulerDelegate schedulerDelegate;
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
-        internal readonly List<HttpListener> listeners = new List<HttpListener>();
 
         private KayakScheduler(ISchedulerDelegate schedulerDelegate)
         {
@@ -50,7 +48,7 @@ namespace Kayak
         }
 
         /// <summary>
-        /// Blocks until Stop, then closes the listeners of this scheduler.
+        /// Blocks until Stop.
         /// </summary>
         public void Start()
         {
@@ -65,10 +63,6 @@ namespace Kayak
                 {
                     schedulerDelegate.OnException(this, e);
                 }
-            }
-            foreach (HttpListener listener in listeners)
-            {
-                listener.Close();
             }
             schedulerDelegate.OnStop(this);
         }
@@ -100,15 +94,15 @@ namespace Kayak
 
         /// <summary>
         /// Listens on the end point and hands each request to the request delegate on the
-        /// scheduler's thread. IPAddress.Any listens on every interface.
+        /// scheduler's thread. IPAddress.Any listens on every interface. Disposing the result stops
+        /// listening.
         /// </summary>
-        public void Listen(IPEndPoint endPoint)
+        public IDisposable Listen(IPEndPoint endPoint)
         {
             HttpListener listener = new HttpListener();
             string host = endPoint.Address.Equals(IPAddress.Any) ? "*" : endPoint.Address.ToString();
             listener.Prefixes.Add(String.Format("http://{0}:{1}/", host, endPoint.Port));
             listener.Start();
-            scheduler.listeners.Add(listener);
 
             Thread acceptThread = new Thread(() =>
             {
@@ -137,6 +131,7 @@ namespace Kayak
             });
             acceptThread.IsBackground = true;
             acceptThread.Start();
+            return listener;
         }
     }
 }

@@ -3,8 +3,10 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -17,7 +19,8 @@ namespace PhotoSync.Tests
 {
     /// <summary>
     /// Drives the configurator's window under Xvfb. Its update check is sent through a proxy on
-    /// this machine that serves an appcast, never to the address fixed in the configurator.
+    /// this machine that serves an appcast over TLS, never to the address fixed in the configurator;
+    /// only the proxy's own certificate is trusted.
     /// </summary>
     public class ConfiguratorTests : Sandbox, IDisposable
     {
@@ -26,10 +29,12 @@ namespace PhotoSync.Tests
         public ConfiguratorTests()
         {
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", appcast.Port);
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.GetCertHashString() == AppcastServer.Certificate.GetCertHashString();
         }
 
         public void Dispose()
         {
+            ServicePointManager.ServerCertificateValidationCallback = null;
             appcast.Dispose();
         }
 
@@ -213,7 +218,13 @@ namespace PhotoSync.Tests
             Raise(machinename, "OnValidating", new CancelEventArgs());
             Assert.Equal("Please enter a server name.", errors.GetError(machinename));
             machinename.Text = "studio";
+
+            // an emptied port keeps the saved one and the other settings are still saved on close
+            port.Text = "";
+            Field<CheckBox>(form, "ignorePermissionSettings").Checked = true;
             form.Close();
+            Assert.Equal(35722, PhotoSyncProperties.Instance.port());
+            Assert.True(PhotoSyncProperties.Instance.getIgnorePermissionSettings());
         }
 
         [Fact]
@@ -240,6 +251,7 @@ namespace PhotoSync.Tests
             shown = AnswerDialogOf(() => Field<ToolStripMenuItem>(form, "menuItemCheckForUpdate").PerformClick());
             Assert.Contains("Information", shown);
             Assert.Contains("Your version v" + appcast.Version + " is the newest version.", shown);
+            Assert.Equal("CONNECT updates.example:443 HTTP/1.1", appcast.Request);
             form.Close();
         }
 
@@ -269,13 +281,33 @@ namespace PhotoSync.Tests
         }
 
         /// <summary>
-        /// Answers every HTTP request on a loopback port with an appcast whose newest item has Version.
+        /// A proxy on a loopback port that opens each tunnel it is asked for with TLS and answers
+        /// every request in it with an appcast whose newest item has Version.
         /// </summary>
         private sealed class AppcastServer : IDisposable
         {
+            public static readonly X509Certificate2 Certificate = MakeCertificate();
             private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             public readonly int Port;
             public volatile string Version = "0.1";
+            public volatile string Request;
+
+            private static X509Certificate2 MakeCertificate()
+            {
+                string folder = NewFolder();
+                foreach (string command in new[] { "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=updates.example -keyout key.pem -out cert.pem",
+                    "pkcs12 -export -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -inkey key.pem -in cert.pem -out cert.pfx" })
+                {
+                    ProcessStartInfo start = new ProcessStartInfo("openssl", command);
+                    start.WorkingDirectory = folder;
+                    start.UseShellExecute = false;
+                    start.RedirectStandardError = true;
+                    Process openssl = Process.Start(start);
+                    openssl.StandardError.ReadToEnd();
+                    openssl.WaitForExit();
+                }
+                return new X509Certificate2(Path.Combine(folder, "cert.pfx"), "");
+            }
 
             public AppcastServer()
             {
@@ -294,7 +326,20 @@ namespace PhotoSync.Tests
                     {
                         using (TcpClient client = listener.AcceptTcpClient())
                         {
-                            NetworkStream stream = client.GetStream();
+                            NetworkStream tunnel = client.GetStream();
+                            StreamReader proxyRequest = new StreamReader(tunnel);
+                            Request = proxyRequest.ReadLine();
+                            while (!string.IsNullOrEmpty(proxyRequest.ReadLine()))
+                            {
+                            }
+                            if (!Request.StartsWith("CONNECT "))
+                            {
+                                continue;
+                            }
+                            byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                            tunnel.Write(established, 0, established.Length);
+                            SslStream stream = new SslStream(tunnel);
+                            stream.AuthenticateAsServer(Certificate);
                             StreamReader request = new StreamReader(stream);
                             while (!string.IsNullOrEmpty(request.ReadLine()))
                             {

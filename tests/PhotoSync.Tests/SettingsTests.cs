@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
 using PhotoSyncDataSource;
@@ -19,6 +21,7 @@ namespace PhotoSync.Tests
             Assert.Equal(new[] { "", "%Y-%M-%D" }, PhotoSyncProperties.Instance.subfolders());
             Assert.Equal(35722, PhotoSyncProperties.Instance.port());
             Assert.Equal(Environment.MachineName, PhotoSyncProperties.Instance.machineName());
+            Assert.Equal(folders[0].uuid, PhotoSyncProperties.Instance.receiveFolders()[0].uuid);
         }
 
         [Fact]
@@ -57,7 +60,17 @@ namespace PhotoSync.Tests
         public void InstallerBackupIsRestoredOnFirstAccess()
         {
             PhotoSyncProperties.Instance.setStringValue(PhotoSyncProperties.PROP_MACHINE_NAME, "before-install");
-            new ProjectInstaller();
+            // installutil runs the one installer of the service, which backs the settings up
+            // named without its folder, since installutil takes a word starting with "/" for an option
+            ProcessStartInfo start = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe PhotoSyncService.exe");
+            start.WorkingDirectory = Path.GetDirectoryName(typeof(ProjectInstaller).Assembly.Location);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
+            Process installutil = Process.Start(start);
+            Assert.Equal("", installutil.StandardError.ReadToEnd());
+            Assert.Equal("M: OnBeforeInstall\nM: OnAfterInstall\nM: OnCommitting\nM: OnCommitted\n", installutil.StandardOutput.ReadToEnd());
+            installutil.WaitForExit();
             PhotoSyncProperties.Instance.setStringValue(PhotoSyncProperties.PROP_MACHINE_NAME, "after-install");
 
             typeof(PhotoSyncProperties).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
