@@ -37,7 +37,7 @@ namespace PhotoSyncService
         private static object syncRoot = new object();
         private static volatile PhotoSyncProperties instance;
         private RegistryHelper regHelper;
-        private string touchbbytePath                           = "SOFTWARE\\zalvomex GmbH";
+        private string vendorPath                               = "SOFTWARE\\zalvomex GmbH";
         private string photoSyncPath                            = "SOFTWARE\\zalvomex GmbH\\PhotoSync";
 
         /// <summary>
@@ -47,9 +47,9 @@ namespace PhotoSyncService
         private PhotoSyncProperties()
         {
             this.regHelper = new RegistryHelper();
-            if(!this.regHelper.CheckRegistry(this.touchbbytePath))
+            if(!this.regHelper.CheckRegistry(this.vendorPath))
             {
-                this.regHelper.CreateRegistryPath(this.touchbbytePath);
+                this.regHelper.CreateRegistryPath(this.vendorPath);
             }
 
             if(!this.regHelper.CheckRegistry(this.photoSyncPath))

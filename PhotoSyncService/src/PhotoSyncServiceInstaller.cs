@@ -37,21 +37,21 @@ namespace PhotoSyncService
             this.UninstallService(stateSaver);
             
             //Set the way the service process should be run
-            ServiceProcessInstaller PhotoSyncInstaller = new ServiceProcessInstaller();
+            ServiceProcessInstaller processInstaller = new ServiceProcessInstaller();
             // Runs as LocalSystem, which the service needs to write under HKEY_LOCAL_MACHINE and
             // into any receive folder.
-            PhotoSyncInstaller.Account = ServiceAccount.LocalSystem;
-            PhotoSyncInstaller.Username = null;
-            PhotoSyncInstaller.Password = null;
+            processInstaller.Account = ServiceAccount.LocalSystem;
+            processInstaller.Username = null;
+            processInstaller.Password = null;
             
             //Set the way the service should be installed
-            ServiceInstaller PhotoSyncService = new ServiceInstaller();
-            PhotoSyncService.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-            PhotoSyncService.ServiceName = "PhotoSync Service";
-            PhotoSyncService.Description = "PhotoSync service receives photos and videos from iOS and Android devices with PhotoSync installed.";
-            PhotoSyncService.DisplayName = "PhotoSync Service";
-            PhotoSyncService.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-            PhotoSyncService.Parent = PhotoSyncInstaller;
+            ServiceInstaller serviceInstaller = new ServiceInstaller();
+            serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            serviceInstaller.ServiceName = "PhotoSync Service";
+            serviceInstaller.Description = "PhotoSync service receives photos and videos from iOS and Android devices with PhotoSync installed.";
+            serviceInstaller.DisplayName = "PhotoSync Service";
+            serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+            serviceInstaller.Parent = processInstaller;
             
             //Must pass the path due to note listed in InstallContext.  As found on MSDN:
             //    Because the user interface aspect of setup applications 
@@ -67,14 +67,14 @@ namespace PhotoSyncService
             string logFile = Path.Combine(Path.GetTempPath(), "PhotoSyncInstall.log");
             // The service installer gets its own context, so the /assemblypath parameter becomes
             // the service's binary path.
-            PhotoSyncService.Context = new InstallContext(logFile, cmdline);
+            serviceInstaller.Context = new InstallContext(logFile, cmdline);
 
             // A separate state dictionary, so this service install is not recorded in stateSaver
             // for rollback.
             IDictionary state = new ListDictionary();
-            PhotoSyncService.Install(state);
+            serviceInstaller.Install(state);
 
-            ServiceController serviceController = new ServiceController(PhotoSyncService.ServiceName);
+            ServiceController serviceController = new ServiceController(serviceInstaller.ServiceName);
 
             //Call base installer
             base.Install(stateSaver);
@@ -128,10 +128,10 @@ namespace PhotoSyncService
         /// <param name="savedState">An IDictionary used to store work state information.</param>
         protected void UninstallService(IDictionary savedState)
         {
-            ServiceInstaller PhotoSyncService = new ServiceInstaller();
-            PhotoSyncService.ServiceName = "PhotoSync Service";
+            ServiceInstaller serviceInstaller = new ServiceInstaller();
+            serviceInstaller.ServiceName = "PhotoSync Service";
             
-            ServiceController serviceController = new ServiceController(PhotoSyncService.ServiceName);
+            ServiceController serviceController = new ServiceController(serviceInstaller.ServiceName);
 
             // A new ServiceController is never null. The Status call throws
             // InvalidOperationException if the service does not exist, and the catch turns that
@@ -163,11 +163,11 @@ namespace PhotoSyncService
                     //Create a temp log file as it's required for the Install Context but will 
                     //pass nothing so the log file does not get created
                     string logFile = Path.Combine(Path.GetTempPath(), "PhotoSyncInstall.log");
-                    PhotoSyncService.Context = new InstallContext(logFile, cmdline);
+                    serviceInstaller.Context = new InstallContext(logFile, cmdline);
 
                     // Passing null as the saved state works here because no state from the install
                     // was saved.
-                    PhotoSyncService.Uninstall(null);
+                    serviceInstaller.Uninstall(null);
                 }
                 catch (InvalidOperationException)
                 {

@@ -40,14 +40,14 @@ namespace PhotoSyncService
                 // ToString runs before the null check, so a missing value throws
                 // NullReferenceException inside the try and returns null through the catch. The
                 // null branch is never reached.
-                object objob = regKey.GetValue(key).ToString(); 
-                if (objob == null) 
+                object objValue = regKey.GetValue(key).ToString(); 
+                if (objValue == null) 
                 {
                     return null;
                 } 
                 else 
                 {
-                    return objob;
+                    return objValue;
                 }
             }
             catch (Exception)
