@@ -74,8 +74,6 @@ namespace PhotoSyncService
             IDictionary state = new ListDictionary();
             serviceInstaller.Install(state);
 
-            ServiceController serviceController = new ServiceController(serviceInstaller.ServiceName);
-
             //Call base installer
             base.Install(stateSaver);
         }

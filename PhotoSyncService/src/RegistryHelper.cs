@@ -75,7 +75,7 @@ namespace PhotoSyncService
                 rs.SetOwner(new NTAccount("Administrators"));
                 rs.SetAccessRuleProtection(false, false);
                 rk.SetAccessControl(rs);
-                rk.SetValue(key, (object)value, RegistryValueKind.DWord);
+                rk.SetValue(key, value, RegistryValueKind.DWord);
 
                 return true;
             }

@@ -147,9 +147,6 @@ namespace PhotoSyncService
                     RegistryKey cryptography = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
                     if (cryptography != null)
                     {
-                        // Read uuids HashTable which contains "MachineGuid" etc.
-                        System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
-
                         if (cryptography.GetValue("MachineGuid") != null)
                         {
                             deviceUUID = cryptography.GetValue("MachineGuid").ToString();
@@ -339,13 +336,6 @@ namespace PhotoSyncService
         {
             photoSyncLog.WriteEntry("call updateFirewallIfNecessary");
 
-            OperatingSystem myOS = System.Environment.OSVersion;
-            PlatformID myPlatform = myOS.Platform;
-
-            Version winXPversion = myOS.Version;
-
-            Version minSupportWinFirewallVersion = new System.Version(5, 1, 2600, 0);
-
                 bool firewallPermissionsConfigured = false;
 
                 // When the firewall is off, nothing is checked or added.
@@ -398,10 +388,10 @@ namespace PhotoSyncService
                         // name still leads to adding the rule.
                         if (openPort == null || openPort.Name != Strings.ServiceName)
                         {
-                            // add no firewall rule for service
+                            // add firewall rule for service
                             photoSyncLog.WriteEntry("Add firewall permissions for " + Strings.ServiceName + " and port " + PhotoSyncProperties.Instance.port().ToString());
 
-                            PhotoSyncServiceSettings.PermissionChecker permissions = new PhotoSyncServiceSettings.PermissionChecker(Strings.ServiceName, PhotoSyncProperties.Instance.port());
+                            new PhotoSyncServiceSettings.PermissionChecker(Strings.ServiceName, PhotoSyncProperties.Instance.port());
                         }
                     }
                 }

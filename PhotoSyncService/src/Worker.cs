@@ -44,7 +44,7 @@ namespace PhotoSyncService
             }
             catch (Exception ex)
             {
-                this.photoSyncLog.WriteEntry("Could not add HTTP scheduler "+String.Format("http://+:{0}/", PhotoSyncProperties.Instance.port())+"! "+ex.Message.ToString());
+                this.photoSyncLog.WriteEntry("Could not add HTTP scheduler "+String.Format("http://+:{0}/", PhotoSyncProperties.Instance.port())+"! "+ex.Message);
                 this.scheduler = null;
                 this._shouldStop = true;
                 throw new Exception(ex.Message);

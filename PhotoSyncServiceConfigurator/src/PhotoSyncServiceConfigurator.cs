@@ -529,7 +529,6 @@ namespace PhotoSyncServiceConfigurator
 
         public void receivefolders_CellValueChanged(Object sender, DataGridViewCellEventArgs e)
         {
-            DataGridView grid = (DataGridView)sender;
             if (e.RowIndex >= 0 && e.ColumnIndex >= 0)
             {
                 dataSourceChanged = true;
@@ -824,7 +823,7 @@ namespace PhotoSyncServiceConfigurator
                 IntPtr lpSource = new IntPtr();
                 String lpBuffer = "";
                 FormatMessage(flags, lpSource, errorCode, 0, ref lpBuffer, 512, null);
-                return lpBuffer.ToString();
+                return lpBuffer;
             }
         }
 
